@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Functions
+{
+    public class SortableList<T> : List<T>
+    {
+    }
+}
