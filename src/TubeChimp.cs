@@ -779,7 +779,7 @@ namespace TubeChimp
                 clue_words.AddRange(Harvestor.GetClueWords(LastKeyword, UseProxy, ProxyServers, Lang, Region));
                 if (clue_words.Count > clue_index)
                 {
-                    LastKeyword = clue_words[clue_index];
+                    LastKeyword = Functions.Extensions.URLEncode(clue_words[clue_index]);
                     // break if wanted count is completed, don't want to lose time
                     if (clue_words.Count >= resultcount)
                         cont = false;
