@@ -263,7 +263,7 @@ namespace TubeChimp
                 string[] proxies = ProxyServers.Split('\n');
                 int rndnum, proxy_count;
                 proxy_count = proxies.Count();
-                rndnum = (new Random(System.DateTime.Now.Millisecond)).Next(0, proxy_count - 1);
+                rndnum = (new Random(System.DateTime.Now.Millisecond)).Next(0, proxy_count);
                 return proxies[rndnum];
             }
 
@@ -368,10 +368,9 @@ namespace TubeChimp
             var nodes = hd.DocumentNode.SelectNodes(".//*[@id='content_container']//b");
             if (nodes.Count > 5)
             {
-                // int.TryParse with default styles rejects thousands separators, so "1,234" leaves
-                // 0.
-                int.TryParse(nodes[2].InnerText, out backlinker.External_Backlinks);
-                int.TryParse(nodes[4].InnerText, out backlinker.Linking_Domains);
+                // Counts are written with thousands separators, "1,234".
+                int.TryParse(nodes[2].InnerText, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out backlinker.External_Backlinks);
+                int.TryParse(nodes[4].InnerText, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out backlinker.Linking_Domains);
             }
             else
             {
@@ -723,7 +722,7 @@ namespace TubeChimp
                         string vid = (string)token.id;
                         int index = videos.FindIndex(x => x.URL == vid);
 
-                        videos[index].Rank = 1;
+                        videos[index].Rank = index + 1;
                         videos[index].Description = token.snippet.description.ToString();
                         videos[index].ViewCount = token.statistics.viewCount;
                         if (token.statistics.favoriteCount == null)
@@ -938,7 +937,7 @@ namespace TubeChimp
             else
             {
                 int proxy_count = proxies.Count();
-                int random_selector = (new Random().Next(1, proxy_count)) - 1;
+                int random_selector = new Random().Next(0, proxy_count);
                 proxy = proxies[random_selector];
             }
 
@@ -968,7 +967,7 @@ namespace TubeChimp
             // gets no credentials.
             if (!string.IsNullOrEmpty(password))
             {
-                NetworkCredential credentials = new NetworkCredential(password, username);
+                NetworkCredential credentials = new NetworkCredential(username, password);
                 myProxy.Credentials = credentials;
             }
             req.Proxy = myProxy;
@@ -1056,9 +1055,8 @@ namespace TubeChimp
 
         public static ChannelInfo GetChannelInfo(string url)
         {
-            HtmlDocument hd = new HtmlWeb().Load(url);
-            var productsHtml = hd.DocumentNode.SelectNodes("//div[@class=\"result-item *sr \"]");
-            return null;
+            UserChannelInfo userinfo = new Youtuber(false, "", "", "").GetUserInfo(url.Substring(url.LastIndexOf('/') + 1));
+            return new ChannelInfo { URL = url, Views = userinfo.ViewCount, Subscribers = userinfo.SubscriberCount, Videos = userinfo.Videos.TotalResults };
         }
 
         /// <summary>
@@ -1117,10 +1115,10 @@ namespace TubeChimp
             int maxrank = Convert.ToInt32(Parameters["maxlimit"]);
             List<KeywordRank> keywds = (List<KeywordRank>)Parameters["keywords"];
             string url = Parameters["videourl"].ToString();
-            int foundrank = 0;
             int counterr = 0;
             foreach (KeywordRank keywd in keywds)
             {
+                int foundrank = 0;
                 string key = Functions.Extensions.URLEncode(keywd.Keyword);
                 string YOUTUBE_SIMVIDEO_QUERY = "http://gdata.youtube.com/feeds/api/videos?q=" + key;
                 YouTubeRequestSettings settings = new YouTubeRequestSettings(APPLICATION_NAME, DEV);

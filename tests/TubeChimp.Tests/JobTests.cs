@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Google.YouTube;
 using Xunit;
 
@@ -32,6 +33,23 @@ namespace TubeChimp.Tests
         private static IEnumerable<string> Ids(Feed<Video> feed)
         {
             return feed.Entries.Select(v => Youtuber.GetVideoIDFromUrl(v.WatchPage.AbsoluteUri.Replace("&feature=youtube_gdata_player", "")));
+        }
+
+        /// <summary>
+        /// Calls until no WebException is thrown, a hundred times at the most.
+        /// </summary>
+        private static T Retry<T>(Func<T> call)
+        {
+            for (int tries = 1; ; tries++)
+            {
+                try
+                {
+                    return call();
+                }
+                catch (WebException) when (tries < 100)
+                {
+                }
+            }
         }
 
         [Fact]
@@ -161,6 +179,69 @@ namespace TubeChimp.Tests
 
             Assert.True(youtuber.IsThereVideoOnGoog1("blues guitar"));
             Assert.False(youtuber.IsThereVideoOnGoog1("zebra"));
+        }
+        [Fact]
+        public void GetChannelInfoCountsTheChannelsUploads()
+        {
+            Youtuber.ChannelInfo guitar = Youtuber.GetChannelInfo("http://www.youtube.com/user/GuitarGuru");
+            Youtuber.ChannelInfo cooking = Youtuber.GetChannelInfo("http://www.youtube.com/user/CookingCorner");
+
+            Assert.Equal("http://www.youtube.com/user/GuitarGuru", guitar.URL);
+            Assert.Equal(new[] { 1523400, 48250, 11 }, new[] { guitar.Views, guitar.Subscribers, guitar.Videos });
+            Assert.Equal(new[] { 310500, 12800, 2 }, new[] { cooking.Views, cooking.Subscribers, cooking.Videos });
+        }
+
+        [Fact]
+        public void GetKeywordsRankRanksEachKeywordOnItsOwn()
+        {
+            var keywords = new List<Youtuber.KeywordRank> { new() { Keyword = "guitar lessons" }, new() { Keyword = "cooking" }, new() { Keyword = "guitar" } };
+
+            var ranked = Run(y => y.GetKeywordsRank(), new() { ["maxlimit"] = 5, ["keywords"] = keywords, ["videourl"] = "http://www.youtube.com/watch?v=gg07" });
+
+            Assert.Same(keywords, ranked);
+            Assert.Equal(new[] { 5, 0, 0 }, keywords.Select(k => k.Rank));
+        }
+
+        [Fact]
+        public void GetWebPageDataUsesAProxyLineAndItsLogin()
+        {
+            var standin = new Uri(Environment.GetEnvironmentVariable("HTTP_PROXY"));
+            string address = standin.Host + ":" + standin.Port;
+            string[] login = Uri.UnescapeDataString(standin.UserInfo).Split(':');
+            string good = address + "(" + login[0] + "|" + login[1] + ")";
+            string bad = address + "(" + login[0] + "|wrong)";
+            string url = "http://www.google.com/search?q=blues";
+            Youtuber youtuber = NewYoutuber();
+
+            Assert.Contains("videobox", youtuber.GetWebPageData(url, good));
+            Assert.Contains("videobox", Retry(() => youtuber.GetWebPageData(url, bad + "\r\n" + good)));
+            var tubechimp = new Youtuber.TubeChimp(true, bad + "\n" + good, "en", "us");
+            Assert.Equal(new[] { "rock & roll", "lead guitar" }, Retry(() => tubechimp.GetSimilarKeywords("chuck+berry")).Select(k => k.Keyword));
+            var refused = Assert.Throws<WebException>(() => youtuber.GetWebPageData(url, address));
+            Assert.Equal(HttpStatusCode.ProxyAuthenticationRequired, ((HttpWebResponse)refused.Response).StatusCode);
+        }
+
+        [Fact]
+        public void GetVideoBacklinkInfoReadsCountsWithSeparators()
+        {
+            var stats = (Youtuber.VideoBacklinkStats)Run(y => y.GetVideoBacklinkInfo("http://www.youtube.com/watch?v=gg07"), null);
+
+            Assert.Equal(1234, stats.External_Backlinks);
+            Assert.Equal(1056, stats.Linking_Domains);
+        }
+
+        [Fact]
+        public void GetVidsForKeywordRanksTheVideosAndAddsTheirStatistics()
+        {
+            var videos = (List<Youtuber.VideoInfoInt>)Run(y => y.GetVidsForKeyword(), new() { ["keyword"] = "guitar lessons" });
+
+            Assert.Equal(new[] { "gg01", "gg02", "gg03", "gg04", "gg07" }, videos.Select(v => v.URL));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, videos.Select(v => v.Rank));
+            Assert.Equal(new[] { 254300, 187650, 143200, 98120, 54320 }, videos.Select(v => v.ViewCount));
+            Assert.Equal(new[] { 1845, 3120 }, new[] { videos[0].CommentCount, videos[0].FavoriteCount });
+            Assert.Equal(new[] { "Beginner Guitar Lesson 1 - Your First Chords", "Three chords to start with.", "GuitarGuru", "Education", ", guitar lessons, beginner guitar, chords" },
+                new[] { videos[0].Title, videos[0].Description, videos[0].Uploader, videos[0].Category, videos[0].Keywords });
+            Assert.Equal(new DateTime(2011, 3, 14, 10, 0, 0, DateTimeKind.Utc), videos[0].Published.ToUniversalTime());
         }
     }
 }
