@@ -139,13 +139,12 @@ namespace StandIn
         /// </summary>
         private string KeywordTool(NameValueCollection query)
         {
-            IEnumerable<string> keywords = null;
             if (query["action_get_kw_by_score"] != null)
-                keywords = Matches(query["query"]).SelectMany(v => v.Tags).Distinct();
+                return JsonSerializer.Serialize(new { keywords = Matches(query["query"]).SelectMany(v => v.Tags).Distinct() });
             Video video = FindIn(query["query"]);
-            if (query["action_get_kw_from_insight"] != null && video != null)
-                keywords = video.Tags.Where(t => Matches(t).Take(20).Contains(video));
-            return keywords == null ? null : JsonSerializer.Serialize(new { keywords });
+            if (query["action_get_kw_from_insight"] == null || video == null)
+                return null;
+            return JsonSerializer.Serialize(new { keywords = video.Tags.Where(t => Matches(t).Take(20).Contains(video)) });
         }
 
         private string WatchPage(string id)

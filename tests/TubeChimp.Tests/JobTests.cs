@@ -32,7 +32,7 @@ namespace TubeChimp.Tests
 
         private static IEnumerable<string> Ids(Feed<Video> feed)
         {
-            return feed.Entries.Select(v => Youtuber.GetVideoIDFromUrl(v.WatchPage.AbsoluteUri.Replace("&feature=youtube_gdata_player", "")));
+            return feed.Entries.Select(v => Youtuber.GetVideoIDFromUrl(v.WatchPage.AbsoluteUri));
         }
 
         /// <summary>
