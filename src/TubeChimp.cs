@@ -366,7 +366,7 @@ namespace TubeChimp
 
             VideoBacklinkStats backlinker = new VideoBacklinkStats();
             var nodes = hd.DocumentNode.SelectNodes(".//*[@id='content_container']//b");
-            if (nodes.Count > 5)
+            if (nodes != null && nodes.Count > 5)
             {
                 // Counts are written with thousands separators, "1,234".
                 int.TryParse(nodes[2].InnerText, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out backlinker.External_Backlinks);

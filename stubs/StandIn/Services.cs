@@ -170,8 +170,10 @@ namespace StandIn
         private string SiteExplorer(string url)
         {
             Video v = FindIn(url);
-            string backlinks = (v?.Backlinks ?? 0).ToString("N0", CultureInfo.InvariantCulture);
-            string domains = (v?.Domains ?? 0).ToString("N0", CultureInfo.InvariantCulture);
+            if (v == null)
+                return "<html><body><p>No data for " + Html(url) + "</p></body></html>";
+            string backlinks = v.Backlinks.ToString("N0", CultureInfo.InvariantCulture);
+            string domains = v.Domains.ToString("N0", CultureInfo.InvariantCulture);
             return "<html><body><div id=\"content_container\"><b>" + Html(url) + "</b> <b>Fresh Index</b> External Backlinks <b>" + backlinks + "</b> <b>Referring Domains</b> <b>" + domains + "</b> <b>Referring IPs</b></div></body></html>";
         }
 

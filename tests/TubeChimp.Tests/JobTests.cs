@@ -225,9 +225,11 @@ namespace TubeChimp.Tests
         public void GetVideoBacklinkInfoReadsCountsWithSeparators()
         {
             var stats = (Youtuber.VideoBacklinkStats)Run(y => y.GetVideoBacklinkInfo("http://www.youtube.com/watch?v=gg07"), null);
+            var unknown = (Youtuber.VideoBacklinkStats)Run(y => y.GetVideoBacklinkInfo("http://www.youtube.com/watch?v=none"), null);
 
             Assert.Equal(1234, stats.External_Backlinks);
             Assert.Equal(1056, stats.Linking_Domains);
+            Assert.Equal(new[] { 0, 0 }, new[] { unknown.External_Backlinks, unknown.Linking_Domains });
         }
 
         [Fact]
