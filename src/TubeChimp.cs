@@ -650,7 +650,7 @@ namespace TubeChimp
 
         public void GetVidsForKeyword()
         {
-            string keyword = Functions.Extensions.URLEncode(Parameters["keyword"].ToString());
+            string keyword = Parameters["keyword"].ToString();
             SortableList<VideoInfoInt> videos = new SortableList<VideoInfoInt>();
 
             RestClient client = new RestClient("https://www.googleapis.com/youtube/v3/search");

@@ -244,6 +244,8 @@ namespace TubeChimp.Tests
             Assert.Equal(new[] { "Beginner Guitar Lesson 1 - Your First Chords", "Three chords to start with.", "GuitarGuru", "Education", ", guitar lessons, beginner guitar, chords" },
                 new[] { videos[0].Title, videos[0].Description, videos[0].Uploader, videos[0].Category, videos[0].Keywords });
             Assert.Equal(new DateTime(2011, 3, 14, 10, 0, 0, DateTimeKind.Utc), videos[0].Published.ToUniversalTime());
+            var rockandroll = (List<Youtuber.VideoInfoInt>)Run(y => y.GetVidsForKeyword(), new() { ["keyword"] = "rock & roll" });
+            Assert.Equal(new[] { "gg03", "gg09" }, rockandroll.Select(v => v.URL));
         }
     }
 }
