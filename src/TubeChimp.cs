@@ -264,7 +264,7 @@ namespace TubeChimp
                 int rndnum, proxy_count;
                 proxy_count = proxies.Count();
                 rndnum = (new Random(System.DateTime.Now.Millisecond)).Next(0, proxy_count);
-                return proxies[rndnum];
+                return proxies[rndnum].TrimEnd('\r');
             }
 
             public List<KeywordSimilar> GetSimilarKeywords(string keyword)

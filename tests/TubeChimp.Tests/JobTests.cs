@@ -215,7 +215,7 @@ namespace TubeChimp.Tests
 
             Assert.Contains("videobox", youtuber.GetWebPageData(url, good));
             Assert.Contains("videobox", Retry(() => youtuber.GetWebPageData(url, bad + "\r\n" + good)));
-            var tubechimp = new Youtuber.TubeChimp(true, bad + "\n" + good, "en", "us");
+            var tubechimp = new Youtuber.TubeChimp(true, good + "\r\n" + bad, "en", "us");
             Assert.Equal(new[] { "rock & roll", "lead guitar" }, Retry(() => tubechimp.GetSimilarKeywords("chuck+berry")).Select(k => k.Keyword));
             var refused = Assert.Throws<WebException>(() => youtuber.GetWebPageData(url, address));
             Assert.Equal(HttpStatusCode.ProxyAuthenticationRequired, ((HttpWebResponse)refused.Response).StatusCode);
