@@ -361,8 +361,8 @@ namespace TubeChimp
         /// </summary>
         public void GetVideoBacklinkInfo(object paramurl)
         {
-            string RECENT_VIDEOS = "http://www.majesticseo.com/reports/site-explorer?folder=&q=" + Functions.Extensions.URLEncode(paramurl.ToString());
-            HtmlDocument hd = new HtmlWeb().Load(RECENT_VIDEOS);
+            string SITE_EXPLORER_REPORT = "http://www.majesticseo.com/reports/site-explorer?folder=&q=" + Functions.Extensions.URLEncode(paramurl.ToString());
+            HtmlDocument hd = new HtmlWeb().Load(SITE_EXPLORER_REPORT);
 
             VideoBacklinkStats backlinker = new VideoBacklinkStats();
             var nodes = hd.DocumentNode.SelectNodes(".//*[@id='content_container']//b");
@@ -586,7 +586,7 @@ namespace TubeChimp
             allinfo.Keywords = new SortableList<KeywordSimilar>();
             allinfo.Keywords.AddRange(keywords);
 
-            SortableList<VideoInfoInt> vidults = new SortableList<VideoInfoInt>();
+            SortableList<VideoInfoInt> videos = new SortableList<VideoInfoInt>();
 
             string YOUTUBE_SIMVIDEO_QUERY = "http://gdata.youtube.com/feeds/api/videos?q=" + keyword + "&lang=" + Lang + "&region=" + Region;
             YouTubeRequestSettings settings = new YouTubeRequestSettings(APPLICATION_NAME, DEV);
@@ -635,14 +635,14 @@ namespace TubeChimp
                 // Checked before adding, so the list never exceeds PAGESIZE (50) whatever
                 // resultcount is. The check after adding means at least one video is kept when the
                 // feed has entries, even for resultcount 0.
-                if (PAGESIZE <= vidults.Count)
+                if (PAGESIZE <= videos.Count)
                     break;
-                vidults.Add(vidinfoint);
-                if (vidults.Count >= resultcount)
+                videos.Add(vidinfoint);
+                if (videos.Count >= resultcount)
                     break;
             }
 
-            allinfo.Videos = vidults;
+            allinfo.Videos = videos;
             Result = allinfo;
             if (Finished != null)
                 Finished();
@@ -944,11 +944,11 @@ namespace TubeChimp
             string username = "", password = "";
             if (proxy.Contains("(") && proxy.EndsWith(")"))
             {
-                string authan = proxy.Substring(proxy.IndexOf("(")+1);
-                authan = authan.Substring(0, authan.Length-1);
+                string auth = proxy.Substring(proxy.IndexOf("(")+1);
+                auth = auth.Substring(0, auth.Length-1);
                 // Empty entries are removed, so both user and password must be non-empty. "(u|)"
                 // leaves one entry, and auths[1] then throws IndexOutOfRangeException.
-                string[] auths = authan.Split(new char[]{'|'}, StringSplitOptions.RemoveEmptyEntries);
+                string[] auths = auth.Split(new char[]{'|'}, StringSplitOptions.RemoveEmptyEntries);
                 username = auths[0];
                 password = auths[1];
 
@@ -1070,10 +1070,10 @@ namespace TubeChimp
                 return false;
             }
 
-            string[] allvos = url.Split(new char[] { '?' })[1].Split(new char[] { '&' });
+            string[] queryparts = url.Split(new char[] { '?' })[1].Split(new char[] { '&' });
             bool found=false;
 
-            foreach(var part in allvos)
+            foreach(var part in queryparts)
             {
                 if(part.StartsWith("v="))
                 {
@@ -1115,7 +1115,7 @@ namespace TubeChimp
             int maxrank = Convert.ToInt32(Parameters["maxlimit"]);
             List<KeywordRank> keywds = (List<KeywordRank>)Parameters["keywords"];
             string url = Parameters["videourl"].ToString();
-            int counterr = 0;
+            int counter = 0;
             foreach (KeywordRank keywd in keywds)
             {
                 int foundrank = 0;
@@ -1145,8 +1145,8 @@ namespace TubeChimp
                         break;
                     }
                 }
-                keywds[counterr].Rank = foundrank;
-                counterr += 1;
+                keywds[counter].Rank = foundrank;
+                counter += 1;
             }
             
             Result = keywds;
