@@ -263,7 +263,7 @@ namespace TubeChimp
                 string[] proxies = ProxyServers.Split('\n');
                 int rndnum, proxy_count;
                 proxy_count = proxies.Count();
-                rndnum = (new Random(System.DateTime.Now.Millisecond)).Next(0, proxy_count);
+                rndnum = new Random(DateTime.Now.Millisecond).Next(0, proxy_count);
                 return proxies[rndnum].TrimEnd('\r');
             }
 
@@ -333,7 +333,7 @@ namespace TubeChimp
 
                 // Entities are decoded before splitting on commas, and empty items are dropped.
                 // Items are not trimmed.
-                return HttpUtility.HtmlDecode((html.Substring(startindex, stopindex - startindex))).Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                return HttpUtility.HtmlDecode(html.Substring(startindex, stopindex - startindex)).Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
         }
         public void GetVideosForKeyword()
@@ -817,7 +817,7 @@ namespace TubeChimp
             var resultlist = new List<KeywordPos>();
             foreach (string keyword in keywordparams)
             {
-                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword) + "";
+                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword);
                 string html = DownloadWebPage(url);
                 KeywordPos resultobj = new KeywordPos();
                 resultobj.Keyword = keyword;
@@ -850,7 +850,7 @@ namespace TubeChimp
             for (int t = 0; t <= keywordparams.Count - 1; t++)
             {
                 Keyword keyword = keywordparams[t];
-                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword.Title) + "";
+                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword.Title);
                 string html = DownloadWebPage(url);
 
                 if (html.Contains(@"videobox") && html.Contains(@"youtube.com/watch"))
@@ -874,7 +874,7 @@ namespace TubeChimp
             for (int t = 0; t <= keywordparams.Count - 1; t++)
             {
                 Keyword keyword = keywordparams[t];
-                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword.Title) + "";
+                var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword.Title);
                 string html = DownloadWebPage(url);
 
                 if (html.Contains(@"videobox") && html.Contains(@"youtube.com/watch"))
@@ -890,7 +890,7 @@ namespace TubeChimp
 
         public bool IsThereVideoOnGoog1(string keyword)
         {
-            var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword) + "";
+            var url = "http://www.google.com/search?q=" + Functions.Extensions.URLEncode(keyword);
             string html = DownloadWebPage(url);
 
             // Broader than the other checks: a watch link plus any one of three page markers.
@@ -957,7 +957,7 @@ namespace TubeChimp
 
             string[] prox = proxy.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
 
-            WebProxy myProxy = new WebProxy();
+            WebProxy myProxy;
             if (prox.Count() == 1)
                 myProxy = new WebProxy(prox[0]);
             else
@@ -967,8 +967,7 @@ namespace TubeChimp
             // gets no credentials.
             if (!string.IsNullOrEmpty(password))
             {
-                NetworkCredential credentials = new NetworkCredential(username, password);
-                myProxy.Credentials = credentials;
+                myProxy.Credentials = new NetworkCredential(username, password);
             }
             req.Proxy = myProxy;
             StreamReader sr = new StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream());
@@ -1037,17 +1036,17 @@ namespace TubeChimp
                 VideoInfo inf = new VideoInfo();
                 inf.Rank = vidint.Rank.ToString();
                 inf.Category = vidint.Category;
-                inf.CommentCount = Globals.FormatNum(Convert.ToInt32(vidint.CommentCount));
+                inf.CommentCount = Globals.FormatNum(vidint.CommentCount);
                 inf.Description = vidint.Description;
-                inf.FavoriteCount = Globals.FormatNum(Convert.ToInt32(vidint.FavoriteCount));
+                inf.FavoriteCount = Globals.FormatNum(vidint.FavoriteCount);
                 inf.Keywords = vidint.Keywords;
                 inf.Published = Globals.GetRelativeTime(vidint.Published);
                 // A rating of 0 shows "--". "#.##" turns 4.5678 into "4.57" and 0.5 into ".5".
-                inf.Rating = vidint.Rating != 0 ? Convert.ToDouble(vidint.Rating).ToString("#.##") : "--";
+                inf.Rating = vidint.Rating != 0 ? vidint.Rating.ToString("#.##") : "--";
                 inf.Title = vidint.Title;
                 inf.Uploader = vidint.Uploader;
                 inf.URL = vidint.URL;
-                inf.ViewCount = Globals.FormatNum(Convert.ToInt32(vidint.ViewCount));
+                inf.ViewCount = Globals.FormatNum(vidint.ViewCount);
                 conv.Add(inf);
             }
             return conv;
